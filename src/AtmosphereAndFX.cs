@@ -29,6 +29,9 @@ public class AtmosphereAndFX
 
     private static bool sceneScanned;
     private static float nextScanTick;
+    // Shared materials and profiles outlive a level, so edits to them are tracked to apply once.
+    private static readonly Dictionary<Material, float> OrigSmoothness = new Dictionary<Material, float>();
+    private static readonly HashSet<Fog> LengthenedFogs = new HashSet<Fog>();
 
     /// <summary>
     /// Runs both when a round starts and when a level finishes generating. The cached lights are
@@ -197,6 +200,8 @@ public class AtmosphereAndFX
         }
 
         bool wetWeather = IsWetWeather();
+        // Each scan starts from the materials' own smoothness, so dry days undo a wet one.
+        foreach (var kv in OrigSmoothness) if (kv.Key != null) kv.Key.SetFloat("_Smoothness", kv.Value);
         // A shared material is edited once per scan, however many renderers use it.
         HashSet<int> seenMaterials = wetWeather ? new HashSet<int>() : null;
         foreach (var r in Object.FindObjectsOfType<Renderer>())
@@ -213,10 +218,10 @@ public class AtmosphereAndFX
 
                 float current = m.GetFloat("_Smoothness");
                 // Worked values: 0.30 becomes 0.54, 0.10 is clamped up to 0.46, and 0.60 is capped
-                // at 0.76. Values at 0.72 or above stay unchanged. Edits apply to shared
-                // materials, so a value below 0.72 rises again on each later wet scan.
+                // at 0.76. Values at 0.72 or above stay unchanged.
                 if (current >= 0.72f) continue;
 
+                OrigSmoothness[m] = current;
                 m.SetFloat("_Smoothness", Mathf.Clamp(current + 0.24f, 0.46f, 0.76f));
             }
         }
@@ -226,9 +231,9 @@ public class AtmosphereAndFX
             // Our own volume is skipped. sharedProfile is read first, because reading profile
             // creates an instance copy.
             var profile = volume != null && volume != vol ? (volume.sharedProfile ?? volume.profile) : null;
-            // Fog is only lengthened where the level overrides it, e.g. 50 becomes 66, and 10 is
-            // raised to the floor of 18.
-            if (profile != null && profile.TryGet(out Fog fog) && fog.active && fog.meanFreePath.overrideState)
+            // Fog is only lengthened where the level overrides it, once per profile, e.g. 50
+            // becomes 66, and 10 is raised to the floor of 18.
+            if (profile != null && profile.TryGet(out Fog fog) && fog.active && fog.meanFreePath.overrideState && LengthenedFogs.Add(fog))
                 fog.meanFreePath.value = Mathf.Max(fog.meanFreePath.value * 1.32f, 18f);
         }
     }

@@ -119,6 +119,10 @@ public class JobTests
         var r = NewRound(weather: LevelWeatherType.Rainy);
         Assert.Equal(0.54f, r.Ground.GetFloat("_Smoothness"), 3);
         Assert.Equal(66f, r.Fog.meanFreePath.value, 3);
+        // The same level again: its shared fog profile is not lengthened twice.
+        Object.FindObjectsOfType<RoundManager>()[0].FinishGeneratingNewLevelClientRpc();
+        Round.Run(1.5f);
+        Assert.Equal(66f, r.Fog.meanFreePath.value, 3);
     }
 
     [Fact]
