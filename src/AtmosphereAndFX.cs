@@ -29,7 +29,7 @@ public class AtmosphereAndFX
 
     private static bool sceneScanned;
     private static float nextScanTick;
-    // Shared materials and profiles outlive a level, so edits to them are tracked to apply once.
+    // Shared materials and profiles outlive a level, so edits to them are tracked not to compound.
     private static readonly Dictionary<Material, float> OrigSmoothness = new Dictionary<Material, float>();
     private static readonly HashSet<Fog> LengthenedFogs = new HashSet<Fog>();
 
