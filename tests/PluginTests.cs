@@ -13,12 +13,12 @@ using Object = UnityEngine.Object;
 // Harmony's patches are process-wide and the plug-in's state is static: one load, one test at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-public class JobTests
+public class PluginTests
 {
     private static readonly string LoadLog;
     private static readonly Vector3 ToSun = new Vector3(0f, 0.5f, 1f).normalized;
 
-    static JobTests()
+    static PluginTests()
     {
         var log = new StringWriter();
         var console = Console.Out;
