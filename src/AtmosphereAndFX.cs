@@ -28,7 +28,7 @@ public class AtmosphereAndFX
     private static Color origDirColor = Color.white;
 
     private static bool sceneScanned;
-    private static float nextScanTick;
+    private static float nextScanTime;
     // Shared materials and profiles outlive a level, so edits to them are tracked not to compound.
     private static readonly Dictionary<Material, float> OrigSmoothness = new Dictionary<Material, float>();
     private static readonly HashSet<Fog> LengthenedFogs = new HashSet<Fog>();
@@ -44,7 +44,7 @@ public class AtmosphereAndFX
     {
         skySun = null; mainDirLight = null; ShipSpotLights.Clear();
         sceneScanned = false;
-        nextScanTick = Time.time + 1f;
+        nextScanTime = Time.time + 1f;
     }
 
     /// <summary>
@@ -252,7 +252,7 @@ public class AtmosphereAndFX
 
         // Outside a round the volume has weight 0 and every billboard is hidden.
         if (!inGame) { sunHalo.SetActive(false); sunStreak.SetActive(false); spotStreak.SetActive(false); return; }
-        if (!sceneScanned && Time.time >= nextScanTick) ScanSceneOnce();
+        if (!sceneScanned && Time.time >= nextScanTime) ScanSceneOnce();
 
         float t = TimeOfDay.Instance != null ? TimeOfDay.Instance.normalizedTimeOfDay : 0f;
         bool outdoor = !__instance.isInsideFactory && !__instance.isInHangarShipRoom
